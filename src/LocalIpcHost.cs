@@ -839,6 +839,7 @@ public sealed class LocalIpcHost : IHostedService, IDisposable
         if (!obj.TryGetProperty(name, out var el)) return null;
         // Non-string values are returned as their raw JSON text, so a number 1 becomes "1" and
         // true becomes "True". A JSON null gives null.
+        if (el.ValueKind == JsonValueKind.Null) return null;
         return el.ValueKind == JsonValueKind.String ? el.GetString() : el.ToString();
     }
 
