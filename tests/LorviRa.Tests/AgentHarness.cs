@@ -24,8 +24,15 @@ public abstract class AgentHarness : IAsyncLifetime
 
     protected AgentHarness()
     {
-        // Every test starts from an empty agent folder.
+        // Every test starts from an empty agent folder; a settings file for the service is kept.
+        var settings = File.Exists(AgentFileConfig.SettingsPath) ? File.ReadAllText(AgentFileConfig.SettingsPath) : null;
         ResetDirectory(Path.Combine(CommonData, "VELTEREN"));
+        if (settings is not null)
+        {
+            Directory.CreateDirectory(AgentConstants.ConfigDirectory);
+            File.WriteAllText(AgentFileConfig.SettingsPath, settings);
+        }
+        ResetDirectory(RegistryRoot);
         Config = new AgentFileConfig { Port = FreePort(), SharedSecret = Secret, ApiBaseUrl = $"http://127.0.0.1:{FreePort()}" };
         Ipc = new LocalIpcHost(NullLogger<LocalIpcHost>.Instance, State, new OsSecurityApiClient(), Config);
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Config.Port}/") };
@@ -63,6 +70,20 @@ public abstract class AgentHarness : IAsyncLifetime
         if (Directory.Exists(path)) Directory.Delete(path, recursive: true);
         Directory.CreateDirectory(path);
     }
+
+    /// <summary>The stand-in registry's HKLM folder: a key is a folder, a value a file.</summary>
+    protected static string RegistryRoot => Path.Combine(CommonData, "Registry", "HKLM");
+
+    protected static string RegistryKey(string key) => Path.Combine(RegistryRoot, key.Replace('\\', '/'));
+
+    protected static string? RegistryValue(string key, string name)
+    {
+        var file = Path.Combine(RegistryKey(key), name);
+        return File.Exists(file) ? File.ReadAllText(file) : null;
+    }
+
+    protected static string[] RegistryValueNames(string key) =>
+        Directory.Exists(RegistryKey(key)) ? Directory.GetFiles(RegistryKey(key)).Select(f => Path.GetFileName(f)).Order().ToArray() : [];
 
     protected static int FreePort()
     {
