@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using LorviRa.Dashboard;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -11,13 +12,15 @@ namespace LorviRa.Tests;
 
 /// <summary>
 /// Starts LocalIpcHost as Program joins it (AgentFileConfig, AgentRuntimeState, OsSecurityApiClient)
-/// and calls it over HTTP with the shared-secret header.
+/// and calls it over HTTP with the shared-secret header; the configured dashboard is the stand-in,
+/// answering from a folder of its own for each test.
 /// </summary>
 public abstract class AgentHarness : IAsyncLifetime
 {
     protected const string Secret = "test-secret";
     protected static readonly string CommonData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
     protected readonly AgentRuntimeState State = new();
+    protected readonly DashboardStandIn Dashboard;
     protected readonly AgentFileConfig Config;
     protected readonly LocalIpcHost Ipc;
     protected readonly HttpClient Http;
@@ -33,19 +36,55 @@ public abstract class AgentHarness : IAsyncLifetime
             File.WriteAllText(AgentFileConfig.SettingsPath, settings);
         }
         ResetDirectory(RegistryRoot);
-        Config = new AgentFileConfig { Port = FreePort(), SharedSecret = Secret, ApiBaseUrl = $"http://127.0.0.1:{FreePort()}" };
+        Dashboard = new DashboardStandIn(FreePort(), Path.Combine(Path.GetTempPath(), "lorvira-dashboard-" + Guid.NewGuid().ToString("N")));
+        Config = new AgentFileConfig { Port = FreePort(), SharedSecret = Secret, ApiBaseUrl = DashboardUrl };
         Ipc = new LocalIpcHost(NullLogger<LocalIpcHost>.Instance, State, new OsSecurityApiClient(), Config);
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Config.Port}/") };
         Http.DefaultRequestHeaders.Add("X-Velteren-Agent-Token", Secret);
     }
 
-    public virtual Task InitializeAsync() => Ipc.StartAsync(CancellationToken.None);
+    public Task InitializeAsync()
+    {
+        Dashboard.Start();
+        return Ipc.StartAsync(CancellationToken.None);
+    }
 
-    public virtual async Task DisposeAsync()
+    public async Task DisposeAsync()
     {
         await Ipc.StopAsync(CancellationToken.None);
         Ipc.Dispose();
         Http.Dispose();
+        Dashboard.Dispose();
+        Directory.Delete(Dashboard.Folder, recursive: true);
+    }
+
+    protected string DashboardUrl => $"http://127.0.0.1:{Dashboard.Port}";
+
+    /// <summary>Writes the stand-in's reply to a path, {"data": ...} as the dashboard API answers.</summary>
+    protected void Reply(string path, object data) => DashboardFile(path, JsonSerializer.SerializeToUtf8Bytes(new { data }));
+
+    protected void DashboardFile(string path, byte[] bytes)
+    {
+        var file = Path.Combine(Dashboard.Folder, path.TrimStart('/'));
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllBytes(file, bytes);
+    }
+
+    /// <summary>The bodies the dashboard stand-in logged for a path (its query left aside).</summary>
+    protected List<JsonElement> Requests(string path)
+    {
+        if (!File.Exists(Dashboard.LogPath)) return [];
+        return File.ReadAllLines(Dashboard.LogPath)
+            .Select(line => JsonDocument.Parse(line).RootElement.Clone())
+            .Where(r => r.GetProperty("path").GetString()!.Split('?')[0] == path)
+            .Select(r => r.GetProperty("body"))
+            .ToList();
+    }
+
+    protected static async Task<bool> Eventually(Func<bool> condition, int seconds = 10)
+    {
+        for (var i = 0; i < seconds * 10 && !condition(); i++) await Task.Delay(100);
+        return condition();
     }
 
     protected Task<(HttpStatusCode Status, JsonElement Body)> Get(string path) => Send(HttpMethod.Get, path, null);
@@ -80,6 +119,12 @@ public abstract class AgentHarness : IAsyncLifetime
     {
         var file = Path.Combine(RegistryKey(key), name);
         return File.Exists(file) ? File.ReadAllText(file) : null;
+    }
+
+    protected static void SetRegistryValue(string key, string name, string text)
+    {
+        Directory.CreateDirectory(RegistryKey(key));
+        File.WriteAllText(Path.Combine(RegistryKey(key), name), text);
     }
 
     protected static string[] RegistryValueNames(string key) =>
