@@ -64,12 +64,11 @@ $rows | Sort-Object name -Unique | Select-Object -First " + Math.Max(1, Math.Min
                 var name = doc.RootElement.TryGetProperty("name", out var n) ? n.GetString() ?? "" : "";
                 if (!string.IsNullOrWhiteSpace(name))
                 {
-                    // Unlike the array branch, a single-item name is not cut to 190 characters.
                     var id = Convert.ToHexString(SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(name.ToLowerInvariant()))).ToLowerInvariant()[..40];
                     list.Add(new
                     {
                         app_instance_id = id,
-                        name,
+                        name = name.Length > 190 ? name[..190] : name,
                         version = doc.RootElement.TryGetProperty("version", out var v) ? v.GetString() ?? "" : "",
                         publisher = doc.RootElement.TryGetProperty("publisher", out var p) ? p.GetString() ?? "" : "",
                         location = doc.RootElement.TryGetProperty("location", out var l) ? l.GetString() ?? "" : "",

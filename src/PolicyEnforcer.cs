@@ -98,10 +98,15 @@ public static class PolicyEnforcer
             var usbResult = ApplyUsb(usbMode);
             var webResult = ApplyWebFilter(webEnabled, blocklist, allowlist);
             var appEval = EvaluateApps(config, inventoryApps);
-            // Version is recorded even if USB or web writes returned an error, so a failed write
-            // is not retried until the version changes.
-            _lastAppliedVersion = version;
-            PersistState(version);
+            var usbFailed = usbResult.StartsWith("error", StringComparison.OrdinalIgnoreCase);
+            var webFailed = webResult.StartsWith("error", StringComparison.OrdinalIgnoreCase);
+            // Version is recorded only when neither the USB nor the web write returned an error, so
+            // a failed write is retried by the next run with the same version.
+            if (!usbFailed && !webFailed)
+            {
+                _lastAppliedVersion = version;
+                PersistState(version);
+            }
             AgentFileLog.Info("policy", "applied", new { version, usb = usbMode, web = webEnabled, strict = appEval.StrictAppControl });
 
             return new EnforceResult
@@ -111,8 +116,8 @@ public static class PolicyEnforcer
                 UsbAccess = usbMode,
                 WebFilterEnabled = webEnabled,
                 StrictAppControl = appEval.StrictAppControl,
-                UsbResult = usbResult.StartsWith("error", StringComparison.OrdinalIgnoreCase) ? "fail" : "pass",
-                WebResult = webResult.StartsWith("error", StringComparison.OrdinalIgnoreCase) ? "fail" : "pass",
+                UsbResult = usbFailed ? "fail" : "pass",
+                WebResult = webFailed ? "fail" : "pass",
                 AppResult = appEval.AppResult,
                 UsbDetail = usbResult,
                 WebDetail = webResult,
@@ -241,10 +246,10 @@ public static class PolicyEnforcer
         PersistUnauthorized();
         events.Add(new
         {
-            type,
-            description = "Unauthorized application detected: " + name,
+            event_type = type,
+            message = "Unauthorized application detected: " + name,
             severity = "high",
-            payload = new { app_name = name, app_key = key, publisher, reason }
+            meta = new { app_name = name, app_key = key, publisher, reason }
         });
     }
 

@@ -55,7 +55,7 @@ public static class ShellFeedUpdater
         {
             using var doc = JsonDocument.Parse(JsonSerializer.Serialize(current));
             var root = doc.RootElement;
-            if (root.TryGetProperty("enabled", out var en))
+            if (root.TryGetProperty("shell_enabled", out var en))
             {
                 enabled = en.ValueKind == JsonValueKind.True;
             }
