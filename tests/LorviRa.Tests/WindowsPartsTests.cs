@@ -73,6 +73,23 @@ public sealed class PolicyEnforcerTests : AgentHarness
     }
 
     [Fact]
+    public void A_failed_usb_write_is_retried_by_the_next_run_with_the_same_version()
+    {
+        // A file where the key's folder belongs: the stand-in registry cannot create the key.
+        var parent = RegistryKey(@"SOFTWARE\Policies\Microsoft\Windows\RemovableStorageDevices");
+        Directory.CreateDirectory(Path.GetDirectoryName(parent)!);
+        File.WriteAllText(parent, "");
+        var config = new { config_version = NewVersion(), usb_access = "deny" };
+        Assert.Equal("fail", Apply(config).UsbResult);
+
+        File.Delete(parent);
+        var retried = Apply(config);
+        Assert.True(retried.Applied);
+        Assert.Equal("pass", retried.UsbResult);
+        Assert.Equal("dword:1", RegistryValue(UsbKey, "Deny_All"));
+    }
+
+    [Fact]
     public void The_same_config_version_again_is_reported_unchanged()
     {
         var config = new { config_version = NewVersion(), usb_access = "deny" };
