@@ -18,6 +18,9 @@ namespace LorviRa.Tests;
 public abstract class AgentHarness : IAsyncLifetime
 {
     protected const string Secret = "test-secret";
+    protected const string SecurityApi = "/api/v1/os/security/device/";
+    protected const string LicenceApi = "/api/v1/os/device/heartbeat";
+    protected const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
     protected static readonly string CommonData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
     protected readonly AgentRuntimeState State = new();
     protected readonly DashboardStandIn Dashboard;

@@ -8,9 +8,6 @@ namespace LorviRa.Tests;
 
 public sealed class DashboardDrivenTests : AgentHarness
 {
-    private const string SecurityApi = "/api/v1/os/security/device/";
-    private const string LicenceApi = "/api/v1/os/device/heartbeat";
-    private const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
 
     private Task EnableShell() =>
         Post("/v1/shell/enable", new { employee_account = "nobody", servicing_account = "root", shell_path = "/bin/sh", confirm_recovery_account = true });
@@ -32,8 +29,8 @@ public sealed class DashboardDrivenTests : AgentHarness
         Reply(SecurityApi + "register", new { policy });
         Reply(SecurityApi + "heartbeat", new { policy });
         Reply(SecurityApi + "events", new { received = true });
-        SetRegistryValue(Uninstall + "BadApp", "DisplayName", "Bad App");
-        SetRegistryValue(Uninstall + "BadApp", "Publisher", "Bad Corp");
+        SetRegistryValue(UninstallKey + "BadApp", "DisplayName", "Bad App");
+        SetRegistryValue(UninstallKey + "BadApp", "Publisher", "Bad Corp");
         await SetSession();
 
         await Post("/v1/refresh", new { });
@@ -95,8 +92,8 @@ public sealed class DashboardDrivenTests : AgentHarness
         var uninstalled = Path.Combine(Dashboard.Folder, "uninstalled");
         var selfUninstall = Path.Combine(Path.GetTempPath(), "velteren-agent-self-uninstall.cmd");
         File.Delete(selfUninstall);
-        SetRegistryValue(Uninstall + "VelterenOS", "DisplayName", "VELTEREN OS");
-        SetRegistryValue(Uninstall + "VelterenOS", "QuietUninstallString", $"/bin/sh -c \"touch {uninstalled}\"");
+        SetRegistryValue(UninstallKey + "VelterenOS", "DisplayName", "VELTEREN OS");
+        SetRegistryValue(UninstallKey + "VelterenOS", "QuietUninstallString", $"/bin/sh -c \"touch {uninstalled}\"");
         Reply(SecurityApi + "heartbeat", new { });
         Reply(LicenceApi, new { pending_action = new { action = "uninstall_stack" } });
         await SetSession();
@@ -117,7 +114,7 @@ public sealed class DashboardDrivenTests : AgentHarness
         Assert.Contains("sc delete LorviRa", File.ReadAllText(selfUninstall));
 
         // force_uninstall with no such product listed ends partial.
-        Directory.Delete(RegistryKey(Uninstall + "VelterenOS"), recursive: true);
+        Directory.Delete(RegistryKey(UninstallKey + "VelterenOS"), recursive: true);
         Reply(LicenceApi, new { force_uninstall = true });
         var (_, again) = await Post("/v1/heartbeat", new { });
         Assert.Equal("partial", again.GetProperty("license_heartbeat").GetProperty("deregister").GetProperty("status").GetString());

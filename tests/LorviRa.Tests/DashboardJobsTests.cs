@@ -9,8 +9,6 @@ namespace LorviRa.Tests;
 
 public sealed class DashboardJobsTests : AgentHarness
 {
-    private const string SecurityApi = "/api/v1/os/security/device/";
-    private const string LicenceApi = "/api/v1/os/device/heartbeat";
 
     [Fact]
     public async Task Register_posts_the_device_and_keeps_the_reply()
@@ -169,12 +167,11 @@ public sealed class DashboardJobsTests : AgentHarness
     [Fact]
     public async Task Inventory_posts_the_apps_the_registry_lists_as_installed()
     {
-        const string uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
-        SetRegistryValue(uninstall + "ZetaTool", "DisplayName", "Zeta Tool");
-        SetRegistryValue(uninstall + "ZetaTool", "DisplayVersion", "1.2");
-        SetRegistryValue(uninstall + "ZetaTool", "Publisher", "Zeta Inc");
+        SetRegistryValue(UninstallKey + "ZetaTool", "DisplayName", "Zeta Tool");
+        SetRegistryValue(UninstallKey + "ZetaTool", "DisplayVersion", "1.2");
+        SetRegistryValue(UninstallKey + "ZetaTool", "Publisher", "Zeta Inc");
         SetRegistryValue(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\Alpha", "DisplayName", "Alpha App");
-        SetRegistryValue(uninstall + "NoName", "DisplayVersion", "9.9");
+        SetRegistryValue(UninstallKey + "NoName", "DisplayVersion", "9.9");
         Reply(SecurityApi + "inventory", new { received = true });
         await SetSession();
 
