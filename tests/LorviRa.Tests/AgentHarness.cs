@@ -21,6 +21,9 @@ public abstract class AgentHarness : IAsyncLifetime
     protected const string SecurityApi = "/api/v1/os/security/device/";
     protected const string LicenceApi = "/api/v1/os/device/heartbeat";
     protected const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
+    protected const string UsbKey = @"SOFTWARE\Policies\Microsoft\Windows\RemovableStorageDevices\{53f5630d-b6bf-11d0-94f2-00a0c91efb8b}";
+    protected const string ChromeBlock = @"SOFTWARE\Policies\Google\Chrome\URLBlocklist";
+    protected const string EdgeBlock = @"SOFTWARE\Policies\Microsoft\Edge\URLBlocklist";
     protected static readonly string CommonData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
     protected readonly AgentRuntimeState State = new();
     protected readonly DashboardStandIn Dashboard;
@@ -98,11 +101,14 @@ public abstract class AgentHarness : IAsyncLifetime
     {
         using var req = new HttpRequestMessage(method, path);
         if (body is not null)
-            req.Content = new StringContent(body as string ?? JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+            req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
         using var res = await Http.SendAsync(req);
         var text = await res.Content.ReadAsStringAsync();
         return (res.StatusCode, JsonDocument.Parse(text).RootElement.Clone());
     }
+
+    protected Task<(HttpStatusCode Status, JsonElement Body)> EnableShell() =>
+        Post("/v1/shell/enable", new { employee_account = "nobody", servicing_account = "root", shell_path = "/bin/sh", confirm_recovery_account = true });
 
     protected Task SetSession() =>
         Post("/v1/session", new { access_token = "token-1", app_version = "2.0.0" });

@@ -9,9 +9,6 @@ namespace LorviRa.Tests;
 public sealed class DashboardDrivenTests : AgentHarness
 {
 
-    private Task EnableShell() =>
-        Post("/v1/shell/enable", new { employee_account = "nobody", servicing_account = "root", shell_path = "/bin/sh", confirm_recovery_account = true });
-
     [Fact]
     public async Task Endpoint_policy_from_refresh_and_heartbeat_is_enforced_and_reported_once()
     {
@@ -35,8 +32,8 @@ public sealed class DashboardDrivenTests : AgentHarness
 
         await Post("/v1/refresh", new { });
 
-        Assert.Equal("dword:1", RegistryValue(@"SOFTWARE\Policies\Microsoft\Windows\RemovableStorageDevices\{53f5630d-b6bf-11d0-94f2-00a0c91efb8b}", "Deny_All"));
-        foreach (var key in new[] { @"SOFTWARE\Policies\Google\Chrome\URLBlocklist", @"SOFTWARE\Policies\Microsoft\Edge\URLBlocklist" })
+        Assert.Equal("dword:1", RegistryValue(UsbKey, "Deny_All"));
+        foreach (var key in new[] { ChromeBlock, EdgeBlock })
             Assert.Contains("*://games.example.test/*", RegistryValueNames(key).Select(n => RegistryValue(key, n)));
         var posted = Assert.Single(Requests(SecurityApi + "events"));
         Assert.Equal("unauthorized_app_install", posted.GetProperty("event_type").GetString());

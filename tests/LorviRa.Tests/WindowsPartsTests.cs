@@ -16,7 +16,7 @@ public sealed class ShellLauncherTests : AgentHarness
         var (_, unknown) = await Post("/v1/shell/enable", new { employee_account = "no-such-user", servicing_account = "root", shell_path = "/bin/sh", confirm_recovery_account = true });
         Assert.Equal("account_resolve_failed", unknown.GetProperty("error").GetString());
 
-        var (enabled, _) = await Post("/v1/shell/enable", new { employee_account = "nobody", servicing_account = "root", shell_path = "/bin/sh", confirm_recovery_account = true });
+        var (enabled, _) = await EnableShell();
         Assert.Equal(HttpStatusCode.OK, enabled);
         var (_, status) = await Get("/v1/shell/status");
         Assert.True(status.GetProperty("shell_enabled").GetBoolean());
@@ -32,10 +32,6 @@ public sealed class ShellLauncherTests : AgentHarness
 
 public sealed class PolicyEnforcerTests : AgentHarness
 {
-    private const string UsbKey = @"SOFTWARE\Policies\Microsoft\Windows\RemovableStorageDevices\{53f5630d-b6bf-11d0-94f2-00a0c91efb8b}";
-    private const string ChromeBlock = @"SOFTWARE\Policies\Google\Chrome\URLBlocklist";
-    private const string EdgeBlock = @"SOFTWARE\Policies\Microsoft\Edge\URLBlocklist";
-
     private static PolicyEnforcer.EnforceResult Apply(object config) =>
         PolicyEnforcer.Apply(JsonSerializer.SerializeToElement(new { config }));
 
