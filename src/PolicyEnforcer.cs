@@ -63,8 +63,14 @@ public static class PolicyEnforcer
         {
             LoadKnownUnauthorized();
 
-            // Same version as last applied: registry is left alone and USB/web are reported as
-            // pass, but apps are still evaluated because the inventory may have changed.
+            var usbMode = (GetString(config, "usb_access") ?? "allow").ToLowerInvariant();
+            // Unknown USB modes fall back to allow rather than failing the whole policy.
+            if (usbMode is not ("allow" or "readonly" or "deny"))
+                usbMode = "allow";
+
+            // Same version as last applied: the last run with it wrote USB and web without error,
+            // so the registry is left alone and USB/web are reported as pass, but apps are still
+            // evaluated because the inventory may have changed.
             if (_lastAppliedVersion != null
                 && string.Equals(_lastAppliedVersion, version, StringComparison.Ordinal))
             {
@@ -73,7 +79,7 @@ public static class PolicyEnforcer
                 {
                     Applied = false,
                     ConfigVersion = version,
-                    UsbAccess = "allow",
+                    UsbAccess = usbMode,
                     WebFilterEnabled = GetBool(config, "web_filter_enabled"),
                     StrictAppControl = unchanged.StrictAppControl,
                     UsbResult = "pass",
@@ -85,11 +91,6 @@ public static class PolicyEnforcer
                     Events = unchanged.Events
                 };
             }
-
-            var usbMode = (GetString(config, "usb_access") ?? "allow").ToLowerInvariant();
-            // Unknown USB modes fall back to allow rather than failing the whole policy.
-            if (usbMode is not ("allow" or "readonly" or "deny"))
-                usbMode = "allow";
 
             var webEnabled = GetBool(config, "web_filter_enabled");
             var blocklist = GetStringList(config, "url_blocklist");

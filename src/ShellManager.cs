@@ -214,7 +214,10 @@ public static class ShellManager
         string employeeSid;
         try
         {
-            employeeSid = GetMarkerString(marker, "EmployeeSid") ?? "";
+            // The stored SID belongs to the marker's account; another account is resolved.
+            employeeSid = string.IsNullOrWhiteSpace(employee) || EqualsIgnore(GetMarkerString(marker, "EmployeeAccount"), employee)
+                ? GetMarkerString(marker, "EmployeeSid") ?? ""
+                : "";
             if (string.IsNullOrWhiteSpace(employeeSid))
             {
                 employeeSid = ResolveSid(employee);
@@ -398,13 +401,8 @@ public static class ShellManager
         }
         catch (ManagementException)
         {
-            var outParams = cls.InvokeMethod("SetCustomShell", new object?[] { sid, shellPath, null, null, defaultAction }) as ManagementBaseObject;
-            if (outParams is not null)
-            {
-                return ReadReturnValue(outParams);
-            }
-
-            return 0;
+            // The array form returns the method's ReturnValue itself.
+            return Convert.ToUInt32(cls.InvokeMethod("SetCustomShell", new object?[] { sid, shellPath, null, null, defaultAction }));
         }
     }
 
@@ -424,8 +422,7 @@ public static class ShellManager
         }
         catch
         {
-            cls.InvokeMethod("RemoveCustomShell", new object?[] { sid });
-            return 0;
+            return Convert.ToUInt32(cls.InvokeMethod("RemoveCustomShell", new object?[] { sid }));
         }
     }
 
@@ -445,8 +442,7 @@ public static class ShellManager
         }
         catch
         {
-            cls.InvokeMethod("SetEnabled", new object?[] { enabled });
-            return 0;
+            return Convert.ToUInt32(cls.InvokeMethod("SetEnabled", new object?[] { enabled }));
         }
     }
 

@@ -149,7 +149,8 @@ public sealed class ManagementClass : ManagementObject
         var names = inParameters.Properties;
         for (var i = 0; i < args.Length && i < names.Count; i++)
             inParameters[names[i].Name] = args[i];
-        return InvokeMethod(methodName, inParameters, null);
+        // Like System.Management, the array form answers the method's ReturnValue alone.
+        return InvokeMethod(methodName, inParameters, null)["ReturnValue"]!;
     }
 }
 

@@ -24,9 +24,17 @@ public sealed class ShellLauncherTests : AgentHarness
         var sid = status.GetProperty("marker").GetProperty("EmployeeSid").GetString();
         Assert.Equal("/bin/sh", RegistryValue(@"SOFTWARE\WESL_UserSetting\" + sid, "Shell"));
 
+        // Naming another account removes that account's shell, not the stored one.
+        var (_, other) = await Post("/v1/shell/disable", new { employee_account = "root", confirm_recovery_account = true });
+        Assert.True(other.GetProperty("ok").GetBoolean());
+        Assert.Equal("/bin/sh", RegistryValue(@"SOFTWARE\WESL_UserSetting\" + sid, "Shell"));
+        Assert.Equal("S-1-22-1-0", RegistryValue(ShellManager.MarkerKeyPath, "EmployeeSid"));
+
+        await EnableShell();
         var (disabled, _) = await Post("/v1/shell/disable", new { confirm_recovery_account = true });
         Assert.Equal(HttpStatusCode.OK, disabled);
         Assert.False((await Get("/v1/shell/status")).Body.GetProperty("shell_enabled").GetBoolean());
+        Assert.Null(RegistryValue(@"SOFTWARE\WESL_UserSetting\" + sid, "Shell"));
     }
 }
 
@@ -93,5 +101,6 @@ public sealed class PolicyEnforcerTests : AgentHarness
         var again = Apply(config);
         Assert.False(again.Applied);
         Assert.Equal("unchanged", again.UsbDetail);
+        Assert.Equal("deny", again.UsbAccess);
     }
 }
