@@ -63,15 +63,17 @@ public static class DeviceDeregister
             try
             {
                 var osResult = UninstallProductByDisplayName(new[] { "VELTEREN OS", "Velteren OS", "VELTEREN-OS" });
-                stepsDone.Add("uninstall_os");
                 AgentFileLog.Info("deregister", "os_uninstall", osResult);
                 // The uninstall helper reports "not found" or "no uninstall string" as ok=false
-                // rather than throwing, so that result is turned into an error here.
+                // rather than throwing, so that result is turned into an error here and the step
+                // is not counted as done.
                 if (osResult is IDictionary<string, object> d
                     && d.TryGetValue("ok", out var okVal)
                     && okVal is bool okb
                     && !okb)
                     errors.Add("uninstall_os: " + (d.TryGetValue("message", out var m) ? m?.ToString() : "failed"));
+                else
+                    stepsDone.Add("uninstall_os");
             }
             catch (Exception ex)
             {
@@ -267,10 +269,18 @@ public static class DeviceDeregister
         }
         else
         {
-            // An unquoted path containing spaces is split at its first space.
-            var parts = command.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
-            file = parts[0];
-            args = parts.Length > 1 ? parts[1] : "";
+            // An unquoted path containing spaces is split at the first space where the part before
+            // it is an existing file, as Windows resolves it; failing that, at the first space.
+            var cut = command.IndexOf(' ');
+            for (var at = cut; at > 0; at = command.IndexOf(' ', at + 1))
+            {
+                if (File.Exists(command[..at])) { cut = at; break; }
+            }
+            if (cut > 0)
+            {
+                file = command[..cut];
+                args = command[(cut + 1)..].Trim();
+            }
         }
 
         var psi = new ProcessStartInfo

@@ -91,9 +91,11 @@ public static class ShellFeedUpdater
         var baseUrl = apiBaseUrl.TrimEnd('/');
         var feedUrl = baseUrl + "/desktop-releases/shell-launcher/latest.json";
         string feedJson;
+        JsonDocument feedDoc;
         try
         {
             feedJson = await Http.GetStringAsync(feedUrl, ct);
+            feedDoc = JsonDocument.Parse(feedJson);
         }
         catch (Exception ex)
         {
@@ -101,11 +103,13 @@ public static class ShellFeedUpdater
             return new { ok = false, message = ex.Message };
         }
 
-        using var feedDoc = JsonDocument.Parse(feedJson);
+        using var feedDocScope = feedDoc;
         var root2 = feedDoc.RootElement;
 
         // Download each file listed in the feed into ProgramData\package, verifying
-        // the per-file sha256 the builder embedded at sign time.
+        // the per-file sha256 the builder embedded at sign time; a file listed without one is
+        // skipped. The feed itself carries no signature, so the hashes are only as trusted as
+        // the feed's origin.
         var packageDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             "VELTEREN", "ShellLauncher", "package");
@@ -120,6 +124,11 @@ public static class ShellFeedUpdater
                 var relPath = f.TryGetProperty("path", out var pp) ? pp.GetString() : null;
                 var expected = f.TryGetProperty("sha256", out var ps) ? ps.GetString() : null;
                 if (string.IsNullOrWhiteSpace(relPath)) continue;
+                if (string.IsNullOrWhiteSpace(expected))
+                {
+                    AgentFileLog.Warn("shell", "feed_sha_missing", new { file = relPath });
+                    continue;
+                }
                 var relNorm = relPath.Replace('\\', '/').TrimStart('/');
                 var dest = Path.GetFullPath(Path.Combine(packageDir, relNorm.Replace('/', Path.DirectorySeparatorChar)));
                 if (!dest.StartsWith(packageRoot, StringComparison.OrdinalIgnoreCase))

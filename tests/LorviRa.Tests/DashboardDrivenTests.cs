@@ -58,6 +58,7 @@ public sealed class DashboardDrivenTests : AgentHarness
         var launcher = Encoding.UTF8.GetBytes("launcher 2.0.0");
         DashboardFile("desktop-releases/shell-launcher/bin/launcher.txt", launcher);
         DashboardFile("desktop-releases/shell-launcher/tampered.txt", Encoding.UTF8.GetBytes("tampered"));
+        DashboardFile("desktop-releases/shell-launcher/unhashed.txt", Encoding.UTF8.GetBytes("unhashed"));
         DashboardFile("desktop-releases/shell-launcher/latest.json", JsonSerializer.SerializeToUtf8Bytes(new
         {
             version = "2.0.0",
@@ -65,6 +66,7 @@ public sealed class DashboardDrivenTests : AgentHarness
             {
                 new { path = "bin/launcher.txt", sha256 = Convert.ToHexString(SHA256.HashData(launcher)) },
                 new { path = "tampered.txt", sha256 = new string('0', 64) },
+                new { path = "unhashed.txt", sha256 = "" },
                 new { path = "../escaped.txt", sha256 = "" }
             }
         }));
@@ -77,6 +79,7 @@ public sealed class DashboardDrivenTests : AgentHarness
         var shellLauncher = Path.Combine(CommonData, "VELTEREN", "ShellLauncher");
         Assert.Equal(launcher, File.ReadAllBytes(Path.Combine(shellLauncher, "package", "bin", "launcher.txt")));
         Assert.False(File.Exists(Path.Combine(shellLauncher, "package", "tampered.txt")));
+        Assert.False(File.Exists(Path.Combine(shellLauncher, "package", "unhashed.txt")));
         Assert.False(File.Exists(Path.Combine(shellLauncher, "escaped.txt")));
         var (_, status) = await Get("/v1/shell/status");
         Assert.True(status.GetProperty("shell_enabled").GetBoolean());
@@ -90,7 +93,12 @@ public sealed class DashboardDrivenTests : AgentHarness
         var selfUninstall = Path.Combine(Path.GetTempPath(), "velteren-agent-self-uninstall.cmd");
         File.Delete(selfUninstall);
         SetRegistryValue(UninstallKey + "VelterenOS", "DisplayName", "VELTEREN OS");
-        SetRegistryValue(UninstallKey + "VelterenOS", "QuietUninstallString", $"/bin/sh -c \"touch {uninstalled}\"");
+        // An unquoted uninstaller path under a folder whose name has a space.
+        var uninstaller = Path.Combine(Dashboard.Folder, "VELTEREN OS", "uninstall");
+        Directory.CreateDirectory(Path.GetDirectoryName(uninstaller)!);
+        File.WriteAllText(uninstaller, "#!/bin/sh\ntouch \"$1\"\n");
+        File.SetUnixFileMode(uninstaller, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        SetRegistryValue(UninstallKey + "VelterenOS", "QuietUninstallString", $"{uninstaller} {uninstalled}");
         Reply(SecurityApi + "heartbeat", new { });
         Reply(LicenceApi, new { pending_action = new { action = "uninstall_stack" } });
         await SetSession();
