@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.IO;
 using System.Text;
+using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -34,6 +35,9 @@ public static class AssignedUserStore
                 if (!string.IsNullOrWhiteSpace(secret))
                 {
                     Directory.CreateDirectory(AuthDir);
+                    // The file is emptied and shut to other accounts before the secret goes in.
+                    File.WriteAllText(DeviceSecretPath, "");
+                    RestrictToService(DeviceSecretPath);
                     File.WriteAllText(DeviceSecretPath, secret.Trim());
                 }
             }
@@ -75,6 +79,19 @@ public static class AssignedUserStore
             catch { }
         }
         catch { /* ignore */ }
+    }
+
+    /// <summary>Leaves the file to SYSTEM and Administrators on Windows, to its owner elsewhere.</summary>
+    private static void RestrictToService(string path)
+    {
+        if (!OperatingSystem.IsWindows())
+        {
+            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            return;
+        }
+        var acl = new FileSecurity();
+        acl.SetSecurityDescriptorSddlForm("D:P(A;;FA;;;SY)(A;;FA;;;BA)");
+        new FileInfo(path).SetAccessControl(acl);
     }
 
     private static void ApplyLocalLogonLock(JsonElement assigned)

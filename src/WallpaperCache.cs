@@ -42,7 +42,7 @@ public static class WallpaperCache
         }
 
         _lastUtc = DateTime.UtcNow;
-        var version = wp.TryGetProperty("version", out var ver) ? ver.GetString() ?? "" : "";
+        var version = wp.TryGetProperty("version", out var ver) ? ver.ToString() : "";
         var lockUrl = wp.TryGetProperty("lock_url", out var lu) ? lu.GetString() ?? "" : "";
         var deskUrl = wp.TryGetProperty("desktop_url", out var du) ? du.GetString() ?? "" : "";
         if (string.IsNullOrWhiteSpace(deskUrl))
@@ -56,15 +56,20 @@ public static class WallpaperCache
         var marker = Path.Combine(BrandingDir, "wallpaper-version.txt");
         var previous = File.Exists(marker) ? File.ReadAllText(marker).Trim() : "";
         var downloaded = false;
+        var failed = false;
 
         if (!string.IsNullOrWhiteSpace(lockUrl) && (previous != version || !File.Exists(lockDest)))
         {
-            downloaded |= await DownloadAsync(lockUrl, lockDest, ct);
+            var ok = await DownloadAsync(lockUrl, lockDest, ct);
+            downloaded |= ok;
+            failed |= !ok;
         }
 
         if (!string.IsNullOrWhiteSpace(deskUrl) && (previous != version || !File.Exists(deskDest)))
         {
-            downloaded |= await DownloadAsync(deskUrl, deskDest, ct);
+            var ok = await DownloadAsync(deskUrl, deskDest, ct);
+            downloaded |= ok;
+            failed |= !ok;
         }
 
         if (!File.Exists(deskDest) && File.Exists(lockDest))
@@ -80,7 +85,8 @@ public static class WallpaperCache
         ApplyPersonalizationCsp(File.Exists(lockDest) ? lockDest : deskDest, File.Exists(deskDest) ? deskDest : lockDest);
         ApplyOemLogonBackground(File.Exists(lockDest) ? lockDest : deskDest);
 
-        if (!string.IsNullOrWhiteSpace(version))
+        // A failed download leaves the marker at the old version, so the next run fetches again.
+        if (!string.IsNullOrWhiteSpace(version) && !failed)
         {
             File.WriteAllText(marker, version);
         }

@@ -45,14 +45,19 @@ public sealed class DashboardJobsTests : AgentHarness
         byte[] lockImage = Enumerable.Repeat((byte)1, 64).ToArray();
         byte[] desktopImage = Enumerable.Repeat((byte)2, 64).ToArray();
         DashboardFile("avatars/ada.jpg", avatar);
-        DashboardFile("wallpapers/lock.png", lockImage);
         DashboardFile("wallpapers/desktop.png", desktopImage);
+        // An older wallpaper is on disk; the new version's lock image cannot be fetched.
+        var branding = Path.Combine(CommonData, "VELTEREN", "Branding");
+        Directory.CreateDirectory(branding);
+        File.WriteAllBytes(Path.Combine(branding, "velteren-lock.png"), lockImage);
+        File.WriteAllText(Path.Combine(branding, "wallpaper-version.txt"), "w0");
         Reply(SecurityApi + "heartbeat", new
         {
             device = new { status = "active" },
             system_code = "SYS-42",
+            device_handoff_secret = "handoff-1",
             assigned_user = new { assigned = true, windows_sam = "nobody", display_name = "Ada Worker", photo_url = DashboardUrl + "/avatars/ada.jpg" },
-            wallpaper = new { version = "w1", lock_url = DashboardUrl + "/wallpapers/lock.png", desktop_url = DashboardUrl + "/wallpapers/desktop.png" }
+            wallpaper = new { version = "w1", lock_url = DashboardUrl + "/wallpapers/missing.png", desktop_url = DashboardUrl + "/wallpapers/desktop.png" }
         });
         Directory.CreateDirectory(RegistryKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired"));
         await SetSession();
@@ -70,14 +75,17 @@ public sealed class DashboardJobsTests : AgentHarness
             RegistryValue(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Authentication\LogonUI", "LastLoggedOnSAMUser"));
         Assert.True(await Eventually(() => File.Exists(Path.Combine(deviceDir, "avatar.jpg"))));
         Assert.Equal("{\"system_code\":\"SYS-42\"}", File.ReadAllText(Path.Combine(deviceDir, "system-code.json")));
+        var secret = Path.Combine(CommonData, "VELTEREN", "Auth", "device-handoff.secret");
+        Assert.Equal("handoff-1", File.ReadAllText(secret));
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(secret));
 
         using var splash = JsonDocument.Parse(File.ReadAllText(Path.Combine(CommonData, "VELTEREN", "Splash", "state.json")));
         Assert.Equal("SYS-42", splash.RootElement.GetProperty("system_code").GetString());
         Assert.Equal("Ada Worker", splash.RootElement.GetProperty("profile").GetString());
 
-        var branding = Path.Combine(CommonData, "VELTEREN", "Branding");
         Assert.Equal(lockImage, File.ReadAllBytes(Path.Combine(branding, "velteren-lock.png")));
         Assert.Equal(desktopImage, File.ReadAllBytes(Path.Combine(branding, "velteren-desktop.png")));
+        Assert.Equal("w0", File.ReadAllText(Path.Combine(branding, "wallpaper-version.txt")));
         Assert.Equal(Path.Combine(branding, "velteren-lock.png"),
             RegistryValue(@"SOFTWARE\Microsoft\Windows\CurrentVersion\PersonalizationCSP", "LockScreenImagePath"));
 
