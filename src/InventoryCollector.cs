@@ -101,6 +101,8 @@ $rows | Sort-Object name -Unique | Select-Object -First " + Math.Max(1, Math.Min
             };
             using var proc = Process.Start(psi);
             if (proc == null) return "";
+            // A cancelled collection kills the child rather than leaving it running.
+            using var kill = ct.Register(() => { try { proc.Kill(entireProcessTree: true); } catch { } });
             // stdout is read to the end before waiting for exit so a full pipe buffer cannot
             // deadlock the child; stderr is redirected but never read.
             var stdout = await proc.StandardOutput.ReadToEndAsync(ct);

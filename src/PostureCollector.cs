@@ -146,6 +146,8 @@ public static class PostureCollector
             {
                 return "unknown";
             }
+            // A cancelled check kills the child rather than leaving it running.
+            using var kill = ct.Register(() => { try { proc.Kill(entireProcessTree: true); } catch { } });
             var stdoutTask = proc.StandardOutput.ReadToEndAsync(ct);
             await proc.WaitForExitAsync(ct);
             var stdout = (await stdoutTask).Trim();
