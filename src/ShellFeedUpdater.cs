@@ -143,14 +143,11 @@ public static class ShellFeedUpdater
                 try
                 {
                     var data = await Http.GetByteArrayAsync(fileUrl, ct);
-                    if (!string.IsNullOrWhiteSpace(expected))
+                    var actual = Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
+                    if (!string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase))
                     {
-                        var actual = Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
-                        if (!string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase))
-                        {
-                            AgentFileLog.Warn("shell", "feed_sha_mismatch", new { file = relNorm });
-                            continue;
-                        }
+                        AgentFileLog.Warn("shell", "feed_sha_mismatch", new { file = relNorm });
+                        continue;
                     }
                     await File.WriteAllBytesAsync(dest, data, ct);
                 }
