@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace LorviRa;
 
-/// <summary>Session 128 — Windows Posture Collector; maps checks to cloud canonical keys.</summary>
+/// <summary>Windows Posture Collector; maps checks to cloud canonical keys.</summary>
 public static class PostureCollector
 {
     [DllImport("kernel32.dll")]

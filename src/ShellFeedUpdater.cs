@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace LorviRa;
 
 /// <summary>
-/// Session 130G — heartbeat-driven Shell Launcher asset refresh.
+/// Heartbeat-driven Shell Launcher asset refresh.
 /// Reads shell_launcher.version from heartbeat; when it doesn't match the local repair
 /// marker, downloads the files listed in the cloud feed and re-runs repair.
 /// Only activates on machines where Shell Launcher is currently enabled (i.e. shells were
