@@ -362,7 +362,7 @@ public sealed class LocalIpcHost : IHostedService, IDisposable
         // untouched. Only a positive value calls MarkHeartbeat.
         if (heartbeat is > 0)
             _state.MarkHeartbeat(device, policy, null, heartbeat);
-        System.Nullable<System.Text.Json.JsonElement> policyElement = null;
+        JsonElement? policyElement = null;
         // Clone is needed because the element must outlive the data document it came from. The
         // endpoint policy step receives this element, not the deserialized object copy.
         if (data is { } regDoc && regDoc.TryGetProperty("policy", out var pDoc))
@@ -423,7 +423,7 @@ public sealed class LocalIpcHost : IHostedService, IDisposable
         catch { return false; }
     }
 
-    private static JsonShellEnableRequest ParseShellEnable(System.Nullable<JsonElement> body)
+    private static JsonShellEnableRequest ParseShellEnable(JsonElement? body)
     {
         var req = new JsonShellEnableRequest();
         if (body is not { ValueKind: JsonValueKind.Object } obj) return req;
@@ -442,7 +442,7 @@ public sealed class LocalIpcHost : IHostedService, IDisposable
         return req;
     }
 
-    private static JsonShellDisableRequest ParseShellDisable(System.Nullable<JsonElement> body)
+    private static JsonShellDisableRequest ParseShellDisable(JsonElement? body)
     {
         var req = new JsonShellDisableRequest();
         if (body is not { ValueKind: JsonValueKind.Object } obj) return req;
@@ -467,7 +467,7 @@ public sealed class LocalIpcHost : IHostedService, IDisposable
         var data = await _api.PostAsync(session.ApiBaseUrl, "/api/v1/os/security/device/heartbeat", session.AccessToken, payload, ct);
         object? device = null;
         object? policy = null;
-        System.Nullable<System.Text.Json.JsonElement> policyElement = null;
+        JsonElement? policyElement = null;
         int? heartbeat = null;
         var runCompliance = false;
         if (data is { } doc)
@@ -716,7 +716,7 @@ public sealed class LocalIpcHost : IHostedService, IDisposable
     {
         var session = RequireSession();
         var security = await PostureCollector.CollectAsync(ct);
-        System.Nullable<System.Text.Json.JsonElement> policyElement = null;
+        JsonElement? policyElement = null;
         // If the policy fetch fails, compliance is evaluated with a null policy rather than
         // aborting.
         try
