@@ -104,7 +104,7 @@ public static class ShellFeedUpdater
         }
 
         using var feedDocScope = feedDoc;
-        var root2 = feedDoc.RootElement;
+        var feedRoot = feedDoc.RootElement;
 
         // Download each file listed in the feed into ProgramData\package, verifying
         // the per-file sha256 the builder embedded at sign time; a file listed without one is
@@ -117,7 +117,7 @@ public static class ShellFeedUpdater
         var packageRoot = Path.GetFullPath(packageDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
             + Path.DirectorySeparatorChar;
 
-        if (root2.TryGetProperty("files", out var files) && files.ValueKind == JsonValueKind.Array)
+        if (feedRoot.TryGetProperty("files", out var files) && files.ValueKind == JsonValueKind.Array)
         {
             foreach (var f in files.EnumerateArray())
             {

@@ -83,7 +83,7 @@ public static class ShellManager
             return Fail("account_resolve_failed", ex.Message);
         }
 
-        var defaultAction = (uint)(req.ShellReturnCodeAction is >= 0 and <= 2 ? req.ShellReturnCodeAction!.Value : 0);
+        var defaultAction = (uint)(req.ShellReturnCodeAction is >= 0 and <= 2 ? req.ShellReturnCodeAction.Value : 0);
 
         try
         {
@@ -94,16 +94,16 @@ public static class ShellManager
                 return Fail("set_custom_shell_failed", $"SetCustomShell returned {ret}");
             }
 
-            var ret2 = InvokeSetCustomShell(cls, servicingSid, DefaultExplorerPath, defaultAction);
-            if (ret2 != 0)
+            var servicingRet = InvokeSetCustomShell(cls, servicingSid, DefaultExplorerPath, defaultAction);
+            if (servicingRet != 0)
             {
-                AgentFileLog.Warn("shell", "servicing_shell_warning", new { ret = ret2 });
+                AgentFileLog.Warn("shell", "servicing_shell_warning", new { ret = servicingRet });
             }
 
-            var ret3 = InvokeSetEnabled(cls, true);
-            if (ret3 != 0)
+            var enabledRet = InvokeSetEnabled(cls, true);
+            if (enabledRet != 0)
             {
-                return Fail("set_enabled_failed", $"SetEnabled(true) returned {ret3}");
+                return Fail("set_enabled_failed", $"SetEnabled(true) returned {enabledRet}");
             }
 
             WriteMarker(new Dictionary<string, object?>
@@ -229,7 +229,6 @@ public static class ShellManager
         }
 
         var servicingSid = GetMarkerString(marker, "ServicingSid") ?? "";
-        var disableFeature = req.DisableFeature;
 
         try
         {
@@ -242,19 +241,19 @@ public static class ShellManager
 
             if (req.RemoveServicingAssignment && !string.IsNullOrWhiteSpace(servicingSid))
             {
-                var ret2 = InvokeRemoveCustomShell(cls, servicingSid);
-                if (ret2 != 0)
+                var servicingRet = InvokeRemoveCustomShell(cls, servicingSid);
+                if (servicingRet != 0)
                 {
-                    AgentFileLog.Warn("shell", "remove_servicing_warning", new { ret = ret2 });
+                    AgentFileLog.Warn("shell", "remove_servicing_warning", new { ret = servicingRet });
                 }
             }
 
-            if (disableFeature)
+            if (req.DisableFeature)
             {
-                var ret3 = InvokeSetEnabled(cls, false);
-                if (ret3 != 0)
+                var enabledRet = InvokeSetEnabled(cls, false);
+                if (enabledRet != 0)
                 {
-                    AgentFileLog.Warn("shell", "set_enabled_false_warning", new { ret = ret3 });
+                    AgentFileLog.Warn("shell", "set_enabled_false_warning", new { ret = enabledRet });
                 }
             }
 
@@ -383,8 +382,7 @@ public static class ShellManager
                     inParams[name] = null;
                 }
 
-                if (name.Contains("DefaultAction", StringComparison.OrdinalIgnoreCase)
-                    || name.Equals("DefaultAction", StringComparison.OrdinalIgnoreCase))
+                if (name.Contains("DefaultAction", StringComparison.OrdinalIgnoreCase))
                 {
                     inParams[name] = defaultAction;
                 }
