@@ -96,7 +96,7 @@ public sealed class LocalIpcHost : IHostedService, IDisposable
             // Each request is handled on its own task and is not awaited, so requests run
             // concurrently and the accept loop is never blocked. Exceptions stay inside
             // HandleAsync.
-            _ = Task.Run(() => HandleAsync(ctx!, ct), ct);
+            _ = Task.Run(() => HandleAsync(ctx, ct), ct);
         }
     }
 
@@ -684,8 +684,8 @@ public sealed class LocalIpcHost : IHostedService, IDisposable
                 && ((licData.TryGetProperty("force_uninstall", out var fu) && fu.ValueKind == JsonValueKind.True)
                     || (licData.TryGetProperty("pending_action", out var pa)
                         && pa.ValueKind == JsonValueKind.Object
-                        && pa.TryGetProperty("action", out var a2)
-                        && string.Equals(a2.GetString(), "uninstall_stack", StringComparison.OrdinalIgnoreCase))))
+                        && pa.TryGetProperty("action", out var action)
+                        && string.Equals(action.GetString(), "uninstall_stack", StringComparison.OrdinalIgnoreCase))))
             {
                 // A failed deregister is logged and leaves deregister null. The license heartbeat
                 // result is still returned as ok.
